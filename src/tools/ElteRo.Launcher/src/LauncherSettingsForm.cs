@@ -218,7 +218,7 @@ internal sealed class LauncherSettingsForm : Form
     private void SaveValues()
     {
         if (_resolution.SelectedItem is not string resolution || _language.SelectedItem is not string language) return;
-        var parts = resolution.Split('×', StringSplitOptions.TrimEntries);
+        var parts = resolution.Split('×');
         _settings.Width = int.Parse(parts[0]); _settings.Height = int.Parse(parts[1]); _settings.Language = language;
         _settings.FontFamily = (_font.SelectedItem as FontChoice)?.Family ?? string.Empty;
         _settings.Windowed = _windowed.Checked; _settings.VSync = _vsync.Checked; _settings.UnlimitedFps = _unlimitedFps.Checked;
