@@ -30,6 +30,7 @@ internal sealed class UpdaterService : IDisposable
 {
     private const string GameExecutableName = "Main.exe";
     private static readonly JsonSerializerOptions ReadOptions = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions ItemGlowOptions = new() { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping };
     private readonly string _gameDirectory;
     private readonly string _statePath;
     private readonly Uri _manifestUri = new(Environment.GetEnvironmentVariable("ELTERO_MANIFEST_URL") is { Length: > 0 } url ? url : "https://game-portal.example/mu/update/manifest.json");
@@ -117,7 +118,7 @@ internal sealed class UpdaterService : IDisposable
         using var document = JsonDocument.Parse(await DownloadAsync(new Uri(_manifestUri, "ItemGlow.json"), token));
         var path = GetGamePath(Path.Combine("Data", "ItemGlow.json"));
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        File.WriteAllText(path, JsonSerializer.Serialize(document.RootElement, new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping }));
+        File.WriteAllText(path, JsonSerializer.Serialize(document.RootElement, ItemGlowOptions));
     }
 
     public void Dispose() => _http.Dispose();
