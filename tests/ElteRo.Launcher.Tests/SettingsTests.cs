@@ -43,11 +43,15 @@ public sealed class SettingsTests : IDisposable
     }
 
     [Fact]
-    public void NoConfigurationOpensWithTheDefaults()
+    public void NoConfigurationOpensWithTheDefaultsAndSaveWritesIt()
     {
         using var form = ShowSettings();
         Assert.Equal("Enhanced (Recommended)", Combo(form, "Custom").SelectedItem);
         Assert.Equal("1024 × 768", Combo(form, "1280 × 720").SelectedItem);
+
+        new ClassicClientSettings(Root).Save();
+
+        Assert.Contains("Width=1024", File.ReadAllLines(GamePath("config.ini")));
     }
 
     // As LauncherForm.OpenSettings creates it

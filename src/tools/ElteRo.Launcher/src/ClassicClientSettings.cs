@@ -45,7 +45,7 @@ internal sealed class ClassicClientSettings
     // Rewrites the lines of known keys in place and keeps the client's other lines as they are
     public void Save()
     {
-        var lines = File.ReadAllLines(_path, Encoding.UTF8).ToList();
+        var lines = File.Exists(_path) ? File.ReadAllLines(_path, Encoding.UTF8).ToList() : [];
         var missing = typeof(ClassicClientSettings).GetProperties().ToList();
         for (var i = 0; i < lines.Count; i++)
             if (FindProperty(lines[i]) is { } property)
