@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
