@@ -126,7 +126,7 @@ internal sealed class LauncherSettingsForm : Form
         Font? next = null;
         var builtIn = choice is null || choice.Family.Length == 0 || choice.Label.EndsWith("(bundled)", StringComparison.Ordinal);
         if (!builtIn && !string.IsNullOrEmpty(choice?.Family))
-            try { next = new Font(choice.Family!, 10); } catch (ArgumentException) { }
+            try { next = new Font(choice!.Family, 10); } catch (ArgumentException) { }
         var old = _sampleFont; _sampleFont = next;
         _fontSample.Font = next ?? Font; _fontSample.Text = builtIn
             ? "Bundled game font. Applies on next launch."
